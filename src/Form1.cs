@@ -1,6 +1,9 @@
 using System.Management;
 using System.IO.Ports;
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
@@ -809,6 +812,796 @@ namespace SM_MicroVario_Tool
                 return;
             }
         }//fillFields
+
+        // ------------------------------------------------------------------------------------------
+        // Felder und Start
+        // ------------------------------------------------------------------------------------------
+
+        private enum Command : byte
+        {
+            CP_Invalidate = 0x02,
+            CP_LDR_Mode = 0x03,
+            CP_New_Code = 0x04,
+            CP_Reset = 0x09,
+            CP_Einstellungen_Lesen = 0x20,
+            CP_Einstellungen_Schreiben = 0x21,
+            CP_UniDisplay = 0x30,
+        };
+
+        /// <summary>
+        /// Ziel der laufenden Sensorsuche: was nach der Kennung des Sensors geschieht.
+        /// </summary>
+        private enum Autoload
+        {
+            AL_Bereit,
+            AL_Suchen_Verbinden,
+            AL_Suchen_Einstellungen_Lesen,
+            AL_Suchen_Einstellungen_Schreiben,
+            AL_Suchen_Programmieren,
+            AL_Suchen_UniDisplay,
+        };
+
+        private const Byte ACK = 0x06;
+        private const Byte NAK = 0x15;
+        private const Byte P2BUS_SENSOR_RESET_ADDRESS = 0x10;
+
+        private string Name_Firmware_Datei = "";
+        private string Name_Setup_Datei = "";
+        private string Port = "";
+        private Einstellungen myEinstellungen = new Einstellungen();
+        private int Sprache = 0;                                            // Zeile der Texttabellen: 0 Deutsch, 1 Englisch
+        private Boolean Silent_update = false;
+        private Boolean Events_starten = false;
+        private Boolean Update_interaktiv = false;
+        private byte[] Puffer_Einstellungen_Senden;
+        private byte[] Firmware_Daten;
+        private Autoload Autoload_Wert = Autoload.AL_Bereit;
+        private List<MinMax> _minmax = new List<MinMax>();
+
+        private SerialPort mySerialPort;
+        private Timer timerSerial;                                          // Mono kennt kein DataReceived: der Port wird abgefragt
+        private List<byte> Empfang = new List<byte>();
+        private int Erwartete_Bytes;                                        // Länge der erwarteten Antwort mit ACK
+        private Action<byte[]> Antwort_erwartet;                            // nächster Schritt mit der Antwort ohne ACK
+        private Boolean Sensor_gefunden;
+        private DateTime Zeit_Start, Zeit_Befehl;
+        private string Geraet_Name;                                         // Kennung des zuletzt gefundenen Sensors
+        private UInt16 Geraet_Firmware;
+        private byte UniDisplay_Taste;
+        private Boolean UniDisplay_gestartet = false;
+
+        public Form1()
+        {
+            // Sprache vor InitializeComponent festlegen: "de", "en" oder "" (Sprache des Systems)
+            myEinstellungen.Language = SM_MicroVario_Tool.Properties.Settings.Default.Language;
+            if (myEinstellungen.Language == "de" || myEinstellungen.Language == "en")
+            {
+                System.Threading.Thread.CurrentThread.CurrentUICulture = new CultureInfo(myEinstellungen.Language);
+            }
+            Sprache = (System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "en") ? 1 : 0;
+            InitializeComponent();
+            this.KeyPreview = true;
+            timerSerial = new Timer(components);
+            timerSerial.Interval = 20;
+            timerSerial.Tick += new System.EventHandler(this.timerSerial_Tick);
+            putRanges();
+            initConfiguration();
+            disableFields();
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            labelProductName.Text = ((AssemblyProductAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyProductAttribute))).Product;
+            labelVersion.Text = String.Format(AppResources.L_Version, assembly.GetName().Version);
+            labelCopyright.Text = ((AssemblyCopyrightAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyCopyrightAttribute))).Copyright;
+            textBoxBeschreibung.Text = ((AssemblyDescriptionAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyDescriptionAttribute))).Description;
+            Events_starten = true;
+            if (myEinstellungen.SearchForOnlineUpdate == "ja")
+            {
+                upctrlMain.checkForUpdates();                                   // leise: nur ein gefundenes Update wird gemeldet
+            }
+        }//Form1
+
+        private void MemoWrite(TextBox memo, string text)
+        {
+            memo.AppendText(text + Environment.NewLine);
+        }//MemoWrite
+
+        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            saveConfiguration();
+            Job_beenden();
+        }//Form1_FormClosing
+
+        // ------------------------------------------------------------------------------------------
+        // Programmeinstellungen, Programm-Update, Weblink
+        // ------------------------------------------------------------------------------------------
+
+        private void radioButtonSprache_CheckedChanged(object sender, EventArgs e)
+        {
+            if (((RadioButton)sender).Checked == false) return;                // nur der neu gewählte Knopf zählt
+            string sprache = radioButtonDeutsch.Checked ? "de" : (radioButtonEnglisch.Checked ? "en" : "");
+            if (sprache == myEinstellungen.Language) return;
+            myEinstellungen.Language = sprache;
+            MemoWrite(Memo1, AppResources.M_Sprache_Neustart);
+        }//radioButtonSprache_CheckedChanged
+
+        private void checkBoxSearchForOnlineUpdate_CheckedChanged(object sender, EventArgs e)
+        {
+            myEinstellungen.SearchForOnlineUpdate = checkBoxSearchForOnlineUpdate.Checked ? "ja" : "nein";
+        }//checkBoxSearchForOnlineUpdate_CheckedChanged
+
+        private void checkBoxSearchForFirmwareUpdate_CheckedChanged(object sender, EventArgs e)
+        {
+            myEinstellungen.SearchForFirmwareUpdate = checkBoxSearchForFirmwareUpdate.Checked ? "ja" : "nein";
+        }//checkBoxSearchForFirmwareUpdate_CheckedChanged
+
+        private void btnRunUpdateInteractive_Click(object sender, EventArgs e)
+        {
+            Update_interaktiv = true;
+            upctrlMain.checkForUpdates();
+        }//btnRunUpdateInteractive_Click
+
+        private void upctrlMain_updateFound(object sender, updateFoundEventArgs e)
+        {
+            MemoWrite(Memo1, String.Format(AppResources.M_Update_gefunden, e.Version));
+        }//upctrlMain_updateFound
+
+        private void upctrlMain_checkForUpdatesCompleted(object sender, checkForUpdatesCompletedEventArgs e)
+        {
+            if (Update_interaktiv == true)
+            {
+                if (e.Error != null)
+                {
+                    MemoWrite(Memo1, String.Format(AppResources.M_Update_Fehler, e.Error.Message));
+                }
+                else if (e.UpdatesAvailable == false)
+                {
+                    MemoWrite(Memo1, AppResources.M_kein_Update);
+                }
+            }
+            Update_interaktiv = false;
+        }//upctrlMain_checkForUpdatesCompleted
+
+        private void SM_weblink_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                System.Diagnostics.Process.Start(SM_weblink.Text);
+            }
+            catch (Exception ex)
+            {
+                MemoWrite(Memo1, String.Format(AppResources.M_Weblink_Fehler, ex.Message));
+            }
+        }//SM_weblink_Click
+
+        private void labelFrSky_ID_Click(object sender, EventArgs e)
+        {
+            // Das Label zeigt nur die FrSky-ID an, ein Klick darauf bewirkt nichts.
+        }//labelFrSky_ID_Click
+
+        // ------------------------------------------------------------------------------------------
+        // Einstellungen: Formular lesen, Datei speichern und laden
+        // ------------------------------------------------------------------------------------------
+
+        /// <summary>
+        /// Umkehrung von fillFields: Formular -> myEinstellungen.Einstellung. Felder ohne Steuerelement
+        /// und Bits ohne Kästchen behalten ihren Wert; Werte mit Bereich aus putRanges bleiben darin.
+        /// </summary>
+        private void readFields()
+        {
+            Einstellungen.struct_Einstellungen E = myEinstellungen.Einstellung;
+            E.u8_Sprache = u8Convert(comboBoxSprache, myEinstellungen.Sprache);
+            E.u16_Rx_Steuerung = u16Convert(comboBoxMin_Max_per_Rx, myEinstellungen.Min_Max_per_Rx);
+            E.u16_Telemetrie_Auswahl = u16Convert(comboBoxTelemetrie_Auswahl, myEinstellungen.Telemetrie_Auswahl);
+            E.u16_Vario_Schwelle_Steigen = (UInt16)Bereich(numericUpDownVarioSchwelle_Steigen, 10);
+            E.u16_Vario_Schwelle_Sinken = (UInt16)Bereich(numericUpDownVarioSchwelle_Sinken, 10);
+            E.u16_Vario_Faktor = (UInt16)Math.Round((numericUpDownVario_Faktor.Value - 1) * 10);
+            E.u16_Vario_Ton = u16Convert(comboBoxVarioTon, myEinstellungen.Varioton);
+            E.u16_Vario_Filter = u16Convert(comboBoxVarioFilter, myEinstellungen.Variofilter);
+            E.u16_FrSky_Adresse = (UInt16)numericUpDownFrSky_Adresse.Value;
+            E.u8_sanftes_Nullen_aus = u8Convert(comboBoxsanftesNullen, myEinstellungen.sanftes_Nullen_aus);
+            E.u8_fixe_Seriennummer = (Byte)(checkBoxfixe_Seriennummer.Checked ? 1 : 0);
+            E.u8_Robbe_T_Box = (Byte)(checkBoxRobbe_T_Box.Checked ? 1 : 0);
+            E.u8_Totzone_HoTT_aus = (Byte)(checkBoxHoTT_Totzone.Checked ? 0 : 1);
+            UInt16 alarme = (UInt16)(E.u16_Telemetrie_Alarme & ~0x0F);
+            if (checkBoxHoehe.Checked) alarme |= 1;
+            if (checkBoxRxSpannung.Checked) alarme |= 2;
+            if (checkBoxSpeedMax.Checked) alarme |= 4;
+            if (checkBoxSpeedMin.Checked) alarme |= 8;
+            E.u16_Telemetrie_Alarme = alarme;
+            E.i16_Hoehe_Alarm = (Int16)Bereich(numericUpDownHoehe, 1);
+            E.i16_Speed_Min_Alarm = (Int16)numericUpDownSpeedMin.Value;
+            E.i16_Speed_Max_Alarm = (Int16)numericUpDownSpeedMax.Value;
+            E.i16_Rx_Spannung_Alarm = (Int16)Bereich(numericUpDownRxSpannung, 100);
+            E.u8_M_Link_Adresse_Vario = MLinkAdresseConvert(comboBoxMLinkAdresseVario.Text);
+            E.u8_M_Link_Adresse_Hoehe = MLinkAdresseConvert(comboBoxMLinkAdresseHoehe.Text);
+            E.u8_M_Link_Adresse_Hoehe_Max = MLinkAdresseConvert(comboBoxMLinkAdresseHoehe_Max.Text);
+            E.u8_M_Link_Adresse_Hoehengewinn = MLinkAdresseConvert(comboBoxMLinkAdresseHoehengewinn.Text);
+            E.u8_M_Link_Adresse_Speed = MLinkAdresseConvert(comboBoxMLinkAdresseSpeed.Text);
+            E.u8_M_Link_Adresse_Speed_Max = MLinkAdresseConvert(comboBoxMLinkAdresseSpeed_Max.Text);
+            E.u8_M_Link_Adresse_Rx_Spannung = MLinkAdresseConvert(comboBoxMLinkAdresseRx_Spannung.Text);
+            E.u8_M_Link_Adresse_g_X = MLinkAdresseConvert(comboBoxMLinkAdresseAccX.Text);
+            E.u8_M_Link_Adresse_g_Y = MLinkAdresseConvert(comboBoxMLinkAdresseAccY.Text);
+            E.u8_M_Link_Adresse_g_Z = MLinkAdresseConvert(comboBoxMLinkAdresseAccZ.Text);
+            // Ein gesetztes Bit blendet den Wert aus: EX1 bis EX12 sind die Bits 2 bis 4096
+            CheckBox[] jeti = { checkBoxJetiEX1, checkBoxJetiEX2, checkBoxJetiEX3, checkBoxJetiEX4, checkBoxJetiEX5, checkBoxJetiEX6,
+                                checkBoxJetiEX7, checkBoxJetiEX8, checkBoxJetiEX9, checkBoxJetiEX10, checkBoxJetiEX11, checkBoxJetiEX12 };
+            for (int i = 0; i < jeti.Length; i++)
+            {
+                UInt32 bit = (UInt32)2 << i;
+                E.u32_Jeti_EX_Ausblenden = jeti[i].Checked ? (E.u32_Jeti_EX_Ausblenden & ~bit) : (E.u32_Jeti_EX_Ausblenden | bit);
+            }
+            CheckBox[] spektrum = { checkBoxSpektrum1, checkBoxSpektrum2, checkBoxSpektrum3 };
+            for (int i = 0; i < spektrum.Length; i++)
+            {
+                Byte bit = (Byte)(1 << i);
+                E.u8_Spektrum_Sensoren = (Byte)(spektrum[i].Checked ? (E.u8_Spektrum_Sensoren & ~bit) : (E.u8_Spektrum_Sensoren | bit));
+            }
+            E.u8_Spektrum_Nummer = (Byte)numericUpDownSpektrumNummer.Value;
+            myEinstellungen.Einstellung = E;
+        }//readFields
+
+        /// <summary>
+        /// Wert des Felds in der gespeicherten Einheit (mal faktor), begrenzt auf den Bereich aus putRanges.
+        /// </summary>
+        private int Bereich(NumericUpDown feld, int faktor)
+        {
+            int wert = (int)Math.Round(feld.Value * faktor);
+            int min, max;
+            if (getMinMax(feld.Name, out min, out max))
+            {
+                wert = Math.Max(min, Math.Min(max, wert));
+            }
+            return wert;
+        }//Bereich
+
+        private void btnEinstDateiSpeichern_Click(object sender, EventArgs e)
+        {
+            SaveFileDialog dialog = new SaveFileDialog();
+            dialog.Filter = AppResources.F_Setup_Datei;
+            if (!String.IsNullOrEmpty(Name_Setup_Datei))
+            {
+                dialog.InitialDirectory = Path.GetDirectoryName(Name_Setup_Datei);
+                dialog.FileName = Path.GetFileName(Name_Setup_Datei);
+            }
+            if (dialog.ShowDialog() != DialogResult.OK) return;
+            readFields();
+            if (myEinstellungen.writefile(myEinstellungen, dialog.FileName))
+            {
+                Name_Setup_Datei = dialog.FileName;
+                MemoWrite(Memo1, String.Format(AppResources.M_Datei_gespeichert, dialog.FileName));
+            }
+            else
+            {
+                MemoWrite(Memo1, String.Format(AppResources.M_Datei_Fehler, dialog.FileName));
+            }
+        }//btnEinstDateiSpeichern_Click
+
+        private void btnEinstDateiLaden_Click(object sender, EventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog();
+            dialog.Filter = AppResources.F_Setup_Datei;
+            if (!String.IsNullOrEmpty(Name_Setup_Datei))
+            {
+                dialog.InitialDirectory = Path.GetDirectoryName(Name_Setup_Datei);
+                dialog.FileName = Path.GetFileName(Name_Setup_Datei);
+            }
+            if (dialog.ShowDialog() != DialogResult.OK) return;
+            if (myEinstellungen.readfile(myEinstellungen, dialog.FileName) == null)
+            {
+                MemoWrite(Memo1, String.Format(AppResources.M_Datei_Fehler, dialog.FileName));
+                return;
+            }
+            Name_Setup_Datei = dialog.FileName;
+            // wie nach dem Lesen vom Sensor: der geladene Block geht durch getEinstellungen
+            getEinstellungen(myEinstellungen.write(myEinstellungen));
+            MemoWrite(Memo1, String.Format(AppResources.M_Datei_geladen, dialog.FileName));
+        }//btnEinstDateiLaden_Click
+
+        // ------------------------------------------------------------------------------------------
+        // Serielle Verbindung zum Sensor (sensor-protocol.md)
+        // ------------------------------------------------------------------------------------------
+
+        private void btnCOM_Scannen_Click(object sender, EventArgs e)
+        {
+            string[] ports = SerialPort.GetPortNames();
+            CCommPort.Items.Clear();
+            CCommPort.Items.AddRange(ports);
+            if (ports.Length == 0)
+            {
+                MemoWrite(Memo1, AppResources.M_keine_Ports);
+                return;
+            }
+            MemoWrite(Memo1, String.Format(AppResources.M_Ports_gefunden, String.Join(", ", ports)));
+            if (!ports.Contains(CCommPort.Text)) CCommPort.Text = ports[0];
+        }//btnCOM_Scannen_Click
+
+        private void btn_Verbinden_Click(object sender, EventArgs e)
+        {
+            if (openSerialPort(57600))
+            {
+                Autoload_Wert = Autoload.AL_Suchen_Verbinden;
+                Befehl_senden(Command.CP_LDR_Mode);
+            }
+        }//btn_Verbinden_Click
+
+        /// <summary>
+        /// Öffnet den Port aus CCommPort und beginnt die Suche nach dem Sensor. false, wenn der Port
+        /// nicht geöffnet werden kann oder noch ein Auftrag läuft; der Grund steht in Memo1.
+        /// </summary>
+        private Boolean openSerialPort(int baud)
+        {
+            if (timerSerial.Enabled)
+            {
+                MemoWrite(Memo1, AppResources.M_beschaeftigt);
+                return false;
+            }
+            Port = CCommPort.Text.Trim();
+            try
+            {
+                mySerialPort = new SerialPort(Port, baud, Parity.None, 8, StopBits.One);
+                mySerialPort.Handshake = Handshake.None;
+                mySerialPort.Open();
+                mySerialPort.DiscardInBuffer();
+            }
+            catch (Exception ex)
+            {
+                MemoWrite(Memo1, String.Format(AppResources.M_Port_nicht_geoeffnet, Port, ex.Message));
+                Job_beenden();
+                return false;
+            }
+            Empfang.Clear();
+            Sensor_gefunden = false;
+            Zeit_Start = DateTime.Now;
+            Erwartete_Bytes = 41;                                                   // ACK + Kennung
+            Antwort_erwartet = Sensor_Kennung;
+            return true;
+        }//openSerialPort
+
+        private void Befehl_senden(Command befehl)
+        {
+            try
+            {
+                mySerialPort.Write(new byte[] { (byte)befehl }, 0, 1);
+            }
+            catch (Exception ex)
+            {
+                Job_Fehler(ex.Message);
+                return;
+            }
+            Zeit_Befehl = DateTime.Now;
+            if (Sensor_gefunden == false && timerSerial.Enabled == false)
+            {
+                timerSerial.Start();                                                // Suche läuft: Port abfragen
+            }
+        }//Befehl_senden
+
+        /// <summary>
+        /// Befehl mit Daten senden; die Antwort (ACK + antwortLaenge - 1 Bytes) geht an weiter.
+        /// </summary>
+        private void Anfrage(Command befehl, byte[] daten, int antwortLaenge, Action<byte[]> weiter)
+        {
+            Empfang.Clear();
+            Erwartete_Bytes = antwortLaenge;
+            Antwort_erwartet = weiter;
+            Befehl_senden(befehl);
+            if (daten != null && mySerialPort.IsOpen)
+            {
+                mySerialPort.Write(daten, 0, daten.Length);
+            }
+        }//Anfrage
+
+        private void timerSerial_Tick(object sender, EventArgs e)
+        {
+            try
+            {
+                int anzahl = mySerialPort.BytesToRead;
+                if (anzahl > 0)
+                {
+                    byte[] daten = new byte[anzahl];
+                    anzahl = mySerialPort.Read(daten, 0, anzahl);
+                    Empfang.AddRange(daten.Take(anzahl));
+                }
+                if (Empfang.Count > 0 && Empfang[0] != ACK)
+                {
+                    if (Empfang[0] == NAK && Sensor_gefunden)
+                    {
+                        Job_Fehler(AppResources.M_Fehler_NAK);
+                        return;
+                    }
+                    Empfang.Clear();                                                // Störung während der Suche
+                }
+                if (Empfang.Count >= Erwartete_Bytes)
+                {
+                    byte[] antwort = Empfang.Skip(1).Take(Erwartete_Bytes - 1).ToArray();
+                    Empfang.Clear();
+                    Sensor_gefunden = true;
+                    richTextBox_Hinweis_Stromversorgung.Visible = false;
+                    labelBlinksignal.Visible = false;
+                    Antwort_erwartet(antwort);
+                    return;
+                }
+                if (Sensor_gefunden == false)
+                {
+                    if ((DateTime.Now - Zeit_Start).TotalSeconds > 15)
+                    {
+                        Job_Fehler(AppResources.M_Sensor_nicht_gefunden);
+                    }
+                    else if ((DateTime.Now - Zeit_Befehl).TotalMilliseconds >= 250)
+                    {
+                        if (richTextBox_Hinweis_Stromversorgung.Visible == false)
+                        {
+                            richTextBox_Hinweis_Stromversorgung.Visible = true;
+                            MemoWrite(Memo1, AppResources.M_Sensor_einschalten);
+                        }
+                        labelBlinksignal.Visible = !labelBlinksignal.Visible;
+                        Befehl_senden(Command.CP_LDR_Mode);
+                    }
+                }
+                else if ((DateTime.Now - Zeit_Befehl).TotalSeconds > 2)
+                {
+                    Job_Fehler(AppResources.M_keine_Antwort);
+                }
+            }
+            catch (Exception ex)
+            {
+                Job_Fehler(ex.Message);
+            }
+        }//timerSerial_Tick
+
+        /// <summary>
+        /// Auftrag beenden: Abfrage anhalten, Port schließen, Autoload in Ruhe.
+        /// </summary>
+        private void Job_beenden()
+        {
+            timerSerial.Stop();
+            if (mySerialPort != null && mySerialPort.IsOpen)
+            {
+                mySerialPort.Close();
+            }
+            Autoload_Wert = Autoload.AL_Bereit;
+            Empfang.Clear();
+            richTextBox_Hinweis_Stromversorgung.Visible = false;
+            labelBlinksignal.Visible = false;
+        }//Job_beenden
+
+        private void Job_Fehler(string meldung)
+        {
+            Job_beenden();
+            Silent_update = false;
+            MemoWrite(Memo1, meldung);
+        }//Job_Fehler
+
+        private string Version_Text(UInt16 version)
+        {
+            return (version / 100).ToString() + "." + (version % 100).ToString("00");
+        }//Version_Text
+
+        /// <summary>
+        /// Kennung: Gerätename (32 Bytes ASCII), Seriennummer, Hardware-, Firmware- und Bootloaderversion.
+        /// Danach der Schritt für Autoload_Wert.
+        /// </summary>
+        private void Sensor_Kennung(byte[] kennung)
+        {
+            Geraet_Name = Encoding.ASCII.GetString(kennung, 0, 32).TrimEnd('\0');
+            Geraet_Firmware = BitConverter.ToUInt16(kennung, 36);
+            label_Geraet.Text = String.Format(AppResources.L_Geraet, Geraet_Name);
+            label_Seriennummer.Text = String.Format(AppResources.L_Seriennummer, BitConverter.ToUInt16(kennung, 32));
+            label_Hardware_Version.Text = String.Format(AppResources.L_Hardware_Version, Version_Text(BitConverter.ToUInt16(kennung, 34)));
+            label_Firmware_Version.Text = String.Format(AppResources.L_Firmware_Version, Version_Text(Geraet_Firmware));
+            label_Bootloader_Version.Text = String.Format(AppResources.L_Bootloader_Version, Version_Text(BitConverter.ToUInt16(kennung, 38)));
+            switch (Autoload_Wert)
+            {
+                case Autoload.AL_Suchen_Verbinden:
+                    Job_beenden();
+                    MemoWrite(Memo1, String.Format(AppResources.M_Sensor_gefunden, Geraet_Name));
+                    btnEinstLaden.Enabled = true;
+                    btnEinstSichern.Enabled = true;
+                    btnEinstDefault.Enabled = true;
+                    btnEinstDateiSpeichern.Enabled = true;
+                    if (myEinstellungen.SearchForFirmwareUpdate == "ja" && Firmware_suchen()
+                        && MessageBox.Show(AppResources.Q_Firmware_programmieren, this.Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
+                    {
+                        Silent_update = true;
+                        button_Programmieren_Click(this, EventArgs.Empty);
+                    }
+                    break;
+                case Autoload.AL_Suchen_Einstellungen_Lesen:
+                    Anfrage(Command.CP_Einstellungen_Lesen, null, 193, Einstellungen_empfangen);
+                    break;
+                case Autoload.AL_Suchen_Einstellungen_Schreiben:
+                    Anfrage(Command.CP_Einstellungen_Schreiben, Puffer_Einstellungen_Senden, 1, Einstellungen_gesendet);
+                    break;
+                case Autoload.AL_Suchen_Programmieren:
+                    Anfrage(Command.CP_Invalidate, null, 1, antwort => Seite_senden(0));
+                    break;
+                case Autoload.AL_Suchen_UniDisplay:
+                    Anfrage(Command.CP_UniDisplay, new byte[] { UniDisplay_Taste }, 65, Display_empfangen);
+                    break;
+                default:
+                    Job_beenden();
+                    break;
+            }
+        }//Sensor_Kennung
+
+        private void Einstellungen_empfangen(byte[] block)
+        {
+            Job_beenden();
+            if (getEinstellungen(block) == false)
+            {
+                Job_Fehler(AppResources.M_falsche_Checksumme);
+                return;
+            }
+            if (Silent_update == true)
+            {
+                // stilles Update: Grundeinstellungen in den Sensor schreiben
+                defaultEinstellungen();
+                btnEinstSichern_Click(this, EventArgs.Empty);
+                return;
+            }
+            MemoWrite(Memo1, AppResources.M_Einstellungen_gelesen);
+        }//Einstellungen_empfangen
+
+        private void Einstellungen_gesendet(byte[] antwort)
+        {
+            Job_beenden();
+            MemoWrite(Memo1, AppResources.M_Einstellungen_geschrieben);
+            myEinstellungen.Changed = false;
+            btnEinstSichern.BackColor = System.Drawing.Color.SteelBlue;
+            if (Silent_update == true)
+            {
+                Silent_update = false;
+                MemoWrite(Memo1, AppResources.M_Silent_update_fertig);
+            }
+        }//Einstellungen_gesendet
+
+        // ------------------------------------------------------------------------------------------
+        // Firmware: Datei wählen, neuere Firmware suchen, programmieren
+        // ------------------------------------------------------------------------------------------
+
+        /// <summary>
+        /// Kopf einer Firmware-Datei: Gerätename (32 Bytes ASCII, mit Nullen aufgefüllt), Firmwareversion (UInt16).
+        /// </summary>
+        private Boolean Firmware_Kopf_lesen(string pfad, out string name, out UInt16 version)
+        {
+            name = "";
+            version = 0;
+            try
+            {
+                byte[] daten = File.ReadAllBytes(pfad);
+                if (daten.Length < 34) return false;
+                name = Encoding.ASCII.GetString(daten, 0, 32).TrimEnd('\0');
+                version = BitConverter.ToUInt16(daten, 32);
+                return name.Length > 0;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }//Firmware_Kopf_lesen
+
+        private void Firmware_anzeigen(string pfad, string name, UInt16 version)
+        {
+            Name_Firmware_Datei = pfad;
+            EPicSource.Text = pfad;
+            label_Datei_Geraete_String.Text = name;
+            label_Datei_Version.Text = Version_Text(version);
+        }//Firmware_anzeigen
+
+        private void BPicSourceClick(object sender, EventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog();
+            dialog.Filter = AppResources.F_Firmware_Datei;
+            if (!String.IsNullOrEmpty(Name_Firmware_Datei))
+            {
+                dialog.InitialDirectory = Path.GetDirectoryName(Name_Firmware_Datei);
+                dialog.FileName = Path.GetFileName(Name_Firmware_Datei);
+            }
+            if (dialog.ShowDialog() != DialogResult.OK) return;
+            string name;
+            UInt16 version;
+            if (Firmware_Kopf_lesen(dialog.FileName, out name, out version))
+            {
+                Firmware_anzeigen(dialog.FileName, name, version);
+            }
+            else
+            {
+                MemoWrite(Memo1, String.Format(AppResources.M_keine_Firmware_Datei, dialog.FileName));
+            }
+        }//BPicSourceClick
+
+        private void btnSearchFirmwareUpdate_Click(object sender, EventArgs e)
+        {
+            Firmware_suchen();
+        }//btnSearchFirmwareUpdate_Click
+
+        /// <summary>
+        /// Sucht im Ordner Firmware neben der .exe die neueste Datei für den verbundenen Sensor und
+        /// zeigt sie an. true, wenn sie neuer ist als die Firmware des Sensors.
+        /// </summary>
+        private Boolean Firmware_suchen()
+        {
+            if (Geraet_Name == null)
+            {
+                MemoWrite(Memo1, AppResources.M_kein_Sensor);
+                return false;
+            }
+            string ordner = Path.Combine(Path.GetDirectoryName(typeof(Form1).Assembly.Location), "Firmware");
+            string beste = null;
+            UInt16 besteVersion = 0;
+            if (Directory.Exists(ordner))
+            {
+                foreach (string datei in Directory.GetFiles(ordner))
+                {
+                    string name;
+                    UInt16 version;
+                    if (Firmware_Kopf_lesen(datei, out name, out version) && name == Geraet_Name && (beste == null || version > besteVersion))
+                    {
+                        beste = datei;
+                        besteVersion = version;
+                    }
+                }
+            }
+            if (beste == null)
+            {
+                MemoWrite(Memo1, String.Format(AppResources.M_keine_Firmware_gefunden, Geraet_Name));
+                return false;
+            }
+            Firmware_anzeigen(beste, Geraet_Name, besteVersion);
+            if (besteVersion > Geraet_Firmware)
+            {
+                MemoWrite(Memo1, String.Format(AppResources.M_Firmware_neuer, Version_Text(besteVersion), Version_Text(Geraet_Firmware)));
+                return true;
+            }
+            MemoWrite(Memo1, String.Format(AppResources.M_Firmware_aktuell, Version_Text(Geraet_Firmware)));
+            return false;
+        }//Firmware_suchen
+
+        private void button_Programmieren_Click(object sender, EventArgs e)
+        {
+            if (String.IsNullOrEmpty(Name_Firmware_Datei) || !File.Exists(Name_Firmware_Datei))
+            {
+                Silent_update = false;
+                MemoWrite(Memo1, String.Format(AppResources.M_keine_Firmware_Datei, Name_Firmware_Datei));
+                return;
+            }
+            Firmware_Daten = File.ReadAllBytes(Name_Firmware_Datei);
+            progressBar1.Value = 0;
+            label_Prozent.Text = "0 %";
+            if (openSerialPort(57600))
+            {
+                Autoload_Wert = Autoload.AL_Suchen_Programmieren;
+                Befehl_senden(Command.CP_LDR_Mode);
+            }
+        }//button_Programmieren_Click
+
+        /// <summary>
+        /// Daten für CP_New_Code: Seitennummer (UInt16), 64 Bytes der Datei (die letzte Seite mit 0xFF
+        /// aufgefüllt), CRC über diese 66 Bytes (UInt16).
+        /// </summary>
+        private byte[] Firmware_Seite(int seite)
+        {
+            byte[] daten = new byte[68];
+            daten[0] = (byte)seite;
+            daten[1] = (byte)(seite >> 8);
+            for (int i = 0; i < 64; i++)
+            {
+                int stelle = seite * 64 + i;
+                daten[2 + i] = (stelle < Firmware_Daten.Length) ? Firmware_Daten[stelle] : (byte)0xFF;
+            }
+            UInt16 crc = new Crc16Ccitt(InitialCrcValue.Zeros).ComputeChecksum(daten.Take(66).ToArray());
+            daten[66] = (byte)crc;
+            daten[67] = (byte)(crc >> 8);
+            return daten;
+        }//Firmware_Seite
+
+        private void Seite_senden(int seite)
+        {
+            int seiten = (Firmware_Daten.Length + 63) / 64;
+            progressBar1.Value = seite * progressBar1.Maximum / seiten;
+            label_Prozent.Text = (seite * 100 / seiten).ToString() + " %";
+            if (seite < seiten)
+            {
+                Anfrage(Command.CP_New_Code, Firmware_Seite(seite), 1, antwort => Seite_senden(seite + 1));
+            }
+            else
+            {
+                Anfrage(Command.CP_Reset, null, 1, Programmierung_fertig);
+            }
+        }//Seite_senden
+
+        private void Programmierung_fertig(byte[] antwort)
+        {
+            Job_beenden();
+            MemoWrite(Memo1, AppResources.M_Programmierung_fertig);
+            if (Silent_update == true)
+            {
+                btnEinstLaden_Click(this, EventArgs.Empty);                     // weiter mit Lesen und Grundeinstellungen
+            }
+        }//Programmierung_fertig
+
+        // ------------------------------------------------------------------------------------------
+        // UniDisplay
+        // ------------------------------------------------------------------------------------------
+
+        private void btnUniDisplay_Click(object sender, EventArgs e)
+        {
+            UniDisplay_abfragen(0);
+        }//btnUniDisplay_Click
+
+        private void btnMinus_Click(object sender, EventArgs e)
+        {
+            UniDisplay_Taste_senden(1);
+        }//btnMinus_Click
+
+        private void btnEnt_Click(object sender, EventArgs e)
+        {
+            UniDisplay_Taste_senden(2);
+        }//btnEnt_Click
+
+        private void btnPlus_Click(object sender, EventArgs e)
+        {
+            UniDisplay_Taste_senden(3);
+        }//btnPlus_Click
+
+        private void btnEsc_Click(object sender, EventArgs e)
+        {
+            UniDisplay_Taste_senden(4);
+        }//btnEsc_Click
+
+        private void UniDisplay_Taste_senden(byte taste)
+        {
+            if (UniDisplay_gestartet == false)
+            {
+                MemoWrite(Memo1, AppResources.M_UniDisplay_starten);
+                return;
+            }
+            UniDisplay_abfragen(taste);
+        }//UniDisplay_Taste_senden
+
+        private void UniDisplay_abfragen(byte taste)
+        {
+            UniDisplay_Taste = taste;
+            if (openSerialPort(57600))
+            {
+                Autoload_Wert = Autoload.AL_Suchen_UniDisplay;
+                Befehl_senden(Command.CP_LDR_Mode);
+            }
+        }//UniDisplay_abfragen
+
+        /// <summary>
+        /// Anzeige: 64 Zeichen, 4 Zeilen zu 16 Zeichen.
+        /// </summary>
+        private void Display_empfangen(byte[] anzeige)
+        {
+            Job_beenden();
+            string text = Encoding.ASCII.GetString(anzeige);
+            textBox1.Text = String.Join("\n", Enumerable.Range(0, 4).Select(i => text.Substring(i * 16, 16)).ToArray());
+            UniDisplay_gestartet = true;
+        }//Display_empfangen
+
+        private void Form1_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (tabControl1.SelectedTab != tabPageCOM) return;
+            switch (e.KeyCode)
+            {
+                case Keys.Left:
+                case Keys.Subtract:
+                    btnMinus.PerformClick();
+                    break;
+                case Keys.Enter:
+                    btnEnt.PerformClick();
+                    break;
+                case Keys.Right:
+                case Keys.Add:
+                    btnPlus.PerformClick();
+                    break;
+                case Keys.Escape:
+                    btnEsc.PerformClick();
+                    break;
+                default:
+                    return;
+            }
+            e.Handled = true;
+        }//Form1_KeyDown
 
     }//class
 }//namespace

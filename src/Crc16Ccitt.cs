@@ -1,0 +1,49 @@
+using System;
+
+namespace SM_MicroVario_Tool
+{
+    public enum InitialCrcValue { Zeros = 0 }
+
+    /// <summary>
+    /// CRC-16-CCITT: Polynom 0x1021, ohne Spiegelung und ohne abschließendes XOR.
+    /// </summary>
+    public class Crc16Ccitt
+    {
+        const ushort poly = 0x1021;
+        ushort[] table = new ushort[256];
+        ushort initialValue = 0;
+
+        public Crc16Ccitt(InitialCrcValue initialValue)
+        {
+            this.initialValue = (ushort)initialValue;
+            for (int i = 0; i < table.Length; i++)
+            {
+                ushort temp = 0;
+                ushort a = (ushort)(i << 8);
+                for (int j = 0; j < 8; j++)
+                {
+                    if (((temp ^ a) & 0x8000) != 0)
+                    {
+                        temp = (ushort)((temp << 1) ^ poly);
+                    }
+                    else
+                    {
+                        temp <<= 1;
+                    }
+                    a <<= 1;
+                }
+                table[i] = temp;
+            }
+        }
+
+        public ushort ComputeChecksum(byte[] bytes)
+        {
+            ushort crc = this.initialValue;
+            for (int i = 0; i < bytes.Length; i++)
+            {
+                crc = (ushort)((crc << 8) ^ table[((crc >> 8) ^ (0xff & bytes[i]))]);
+            }
+            return crc;
+        }
+    }
+}
