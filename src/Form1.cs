@@ -851,7 +851,7 @@ namespace SM_MicroVario_Tool
         private Einstellungen myEinstellungen = new Einstellungen();
         private int Sprache = 0;                                            // Zeile der Texttabellen: 0 Deutsch, 1 Englisch
         private Boolean Silent_update = false;
-        private Boolean Events_starten = false;
+        private Boolean Events_starten = false;                             // erst nach dem ersten fillFields
         private Boolean Update_interaktiv = false;
         private byte[] Puffer_Einstellungen_Senden;
         private byte[] Firmware_Daten;
@@ -892,7 +892,6 @@ namespace SM_MicroVario_Tool
             labelVersion.Text = String.Format(AppResources.L_Version, assembly.GetName().Version);
             labelCopyright.Text = ((AssemblyCopyrightAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyCopyrightAttribute))).Copyright;
             textBoxBeschreibung.Text = ((AssemblyDescriptionAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyDescriptionAttribute))).Description;
-            Events_starten = true;
             if (myEinstellungen.SearchForOnlineUpdate == "ja")
             {
                 upctrlMain.checkForUpdates();                                   // leise: nur ein gefundenes Update wird gemeldet
@@ -964,7 +963,14 @@ namespace SM_MicroVario_Tool
         {
             try
             {
-                System.Diagnostics.Process.Start(SM_weblink.Text);
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    System.Diagnostics.Process.Start("xdg-open", SM_weblink.Text);   // Mono öffnet keine Adresse selbst
+                }
+                else
+                {
+                    System.Diagnostics.Process.Start(SM_weblink.Text);
+                }
             }
             catch (Exception ex)
             {
@@ -1602,6 +1608,17 @@ namespace SM_MicroVario_Tool
             }
             e.Handled = true;
         }//Form1_KeyDown
+
+        /// <summary>
+        /// Pfeiltasten und Enter erreichen KeyDown nicht, wenn ein Knopf den Fokus hat (sie bewegen den
+        /// Fokus bzw. klicken den Knopf); darum gehen die Tasten hier zuerst an Form1_KeyDown.
+        /// </summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            KeyEventArgs e = new KeyEventArgs(keyData);
+            Form1_KeyDown(this, e);
+            return e.Handled || base.ProcessCmdKey(ref msg, keyData);
+        }//ProcessCmdKey
 
     }//class
 }//namespace

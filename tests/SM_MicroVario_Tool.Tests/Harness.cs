@@ -35,6 +35,12 @@ static class Ui
         s.Port = port;
         s.PathToIni = "";
         s.PathToSetup = "";
+        return Open();
+    }
+
+    /// <summary>A new main window with the program settings as they are.</summary>
+    public static Form1 Open()
+    {
         System.Threading.Thread.CurrentThread.CurrentUICulture = System.Globalization.CultureInfo.InvariantCulture;
         var form = new Form1();
         form.Show();
@@ -47,9 +53,15 @@ static class Ui
         return (T)form.Controls.Find(name, true).Single();
     }
 
+    /// <summary>Shows the button's tab page, as a user must, and clicks the button.</summary>
     public static void Click(Form form, string name)
     {
-        Find<Button>(form, name).PerformClick();
+        var button = Find<Button>(form, name);
+        for (Control c = button; c != null; c = c.Parent)
+        {
+            if (c is TabPage) ((TabControl)c.Parent).SelectedTab = (TabPage)c;
+        }
+        button.PerformClick();
     }
 
     public static string Memo(Form form)
