@@ -17,6 +17,7 @@ using Xunit;
 static class Ui
 {
     public static string Root = FindRoot();
+    static readonly System.Collections.Generic.List<Timer> answering = new System.Collections.Generic.List<Timer>();
 
     static string FindRoot()
     {
@@ -41,6 +42,8 @@ static class Ui
     /// <summary>A new main window with the program settings as they are.</summary>
     public static Form1 Open()
     {
+        foreach (Timer timer in answering) timer.Dispose();                 // dialogs of earlier tests
+        answering.Clear();
         System.Threading.Thread.CurrentThread.CurrentUICulture = System.Globalization.CultureInfo.InvariantCulture;
         var form = new Form1();
         form.Show();
@@ -62,6 +65,19 @@ static class Ui
             if (c is TabPage) ((TabControl)c.Parent).SelectedTab = (TabPage)c;
         }
         button.PerformClick();
+    }
+
+    /// <summary>A click on a control that is no button (a check box, a label).</summary>
+    public static void ClickOn(Control control)
+    {
+        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
+    }
+
+    /// <summary>A key pressed on the window, through the form's own key processing; true when used.</summary>
+    public static bool Key(Form form, Keys key)
+    {
+        Message message = Message.Create(form.Handle, 0x100, (IntPtr)key, IntPtr.Zero);   // WM_KEYDOWN
+        return form.PreProcessMessage(ref message);
     }
 
     public static string Memo(Form form)
@@ -105,6 +121,7 @@ static class Ui
     {
         int answered = 0;
         var timer = new Timer { Interval = 50 };
+        answering.Add(timer);
         timer.Tick += (s, e) =>
         {
             foreach (Form dialog in Application.OpenForms.Cast<Form>().ToArray())
@@ -119,7 +136,8 @@ static class Ui
                 }
                 else
                 {
-                    var b = AllControls(dialog).OfType<Button>().FirstOrDefault(x => x.DialogResult == button);
+                    // Mono's message box buttons have no DialogResult: they are found by their text
+                    var b = AllControls(dialog).OfType<Button>().FirstOrDefault(x => x.DialogResult == button || x.Text == button.ToString());
                     if (b == null) continue;
                     b.PerformClick();
                 }

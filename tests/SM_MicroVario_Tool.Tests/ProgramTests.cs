@@ -120,8 +120,7 @@ public class ProgramTests
             using (var form = Ui.Start())
             {
                 var link = Ui.Find<Label>(form, "SM_weblink");
-                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                    .Invoke(link, new object[] { EventArgs.Empty });
+                Ui.ClickOn(link);
                 Assert.True(Ui.WaitFor(() => File.Exists(Path.Combine(dir, "opened")), 5), Ui.Memo(form));
                 Ui.Pump(0.3);
                 Assert.Equal(link.Text, File.ReadAllText(Path.Combine(dir, "opened")).Trim());
