@@ -864,6 +864,7 @@ namespace SM_MicroVario_Tool
         private int Erwartete_Bytes;                                        // Länge der erwarteten Antwort mit ACK
         private Action<byte[]> Antwort_erwartet;                            // nächster Schritt mit der Antwort ohne ACK
         private Boolean Sensor_gefunden;
+        private Boolean Hinweis_Stromversorgung;                            // Hinweis "Strom einschalten" gezeigt
         private DateTime Zeit_Start, Zeit_Befehl;
         private string Geraet_Name;                                         // Kennung des zuletzt gefundenen Sensors
         private UInt16 Geraet_Firmware;
@@ -1156,6 +1157,7 @@ namespace SM_MicroVario_Tool
             }
             Empfang.Clear();
             Sensor_gefunden = false;
+            Hinweis_Stromversorgung = false;
             Zeit_Start = DateTime.Now;
             Erwartete_Bytes = 41;                                                   // ACK + Kennung
             Antwort_erwartet = Sensor_Kennung;
@@ -1233,8 +1235,9 @@ namespace SM_MicroVario_Tool
                     }
                     else if ((DateTime.Now - Zeit_Befehl).TotalMilliseconds >= 250)
                     {
-                        if (richTextBox_Hinweis_Stromversorgung.Visible == false)
+                        if (Hinweis_Stromversorgung == false)
                         {
+                            Hinweis_Stromversorgung = true;
                             richTextBox_Hinweis_Stromversorgung.Visible = true;
                             MemoWrite(Memo1, AppResources.M_Sensor_einschalten);
                         }
