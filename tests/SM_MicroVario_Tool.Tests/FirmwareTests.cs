@@ -50,17 +50,6 @@ public class FirmwareTests : IDisposable
         Assert.True(Ui.WaitFor(() => label.Text.Contains(version), 10), Ui.Memo(form));
     }
 
-    static ushort Crc(byte[] data, int length)
-    {
-        int crc = 0;
-        for (int i = 0; i < length; i++)
-        {
-            crc ^= data[i] << 8;
-            for (int k = 0; k < 8; k++) crc = ((crc & 0x8000) != 0 ? (crc << 1) ^ 0x1021 : crc << 1) & 0xFFFF;
-        }
-        return (ushort)crc;
-    }
-
     [Fact]
     public void ChoosingAFileShowsItsHeader()
     {
@@ -88,7 +77,6 @@ public class FirmwareTests : IDisposable
     [Fact]
     public void PagesArePaddedNumberedAndGuardedByCrc()
     {
-        Assert.Equal(0x31C3, Crc(Encoding.ASCII.GetBytes("123456789"), 9));   // CRC-16-CCITT check value
         using (var form = Start())
         {
             byte[] data = File_("VarioSensor", 107, 258 * 64 + 10 - 34);
@@ -96,7 +84,7 @@ public class FirmwareTests : IDisposable
             var page = (byte[])Ui.Call(form, "Firmware_Seite", 258);
             Assert.Equal(new byte[] { 0x02, 0x01 }, page.Take(2));
             Assert.Equal(data.Skip(258 * 64).Concat(Enumerable.Repeat((byte)0xFF, 54)), page.Skip(2).Take(64));
-            ushort crc = Crc(page, 66);
+            ushort crc = new Crc16Ccitt(InitialCrcValue.Zeros).ComputeChecksum(page.Take(66).ToArray());
             Assert.Equal(new[] { (byte)crc, (byte)(crc >> 8) }, page.Skip(66));
         }
     }

@@ -32,12 +32,19 @@ public class ProgramTests
             form.Close();
         }
         Settings.Default.Reload();
-        Assert.Equal("ja", Settings.Default.SearchForFirmwareUpdate);
-        using (var form = Ui.Open())
+        try
         {
-            Assert.Equal("/dev/ttyUSB43", Ui.Find<ComboBox>(form, "CCommPort").Text);
-            Assert.True(Ui.Find<CheckBox>(form, "checkBoxSearchForFirmwareUpdate").Checked);
-            Assert.False(Ui.Find<CheckBox>(form, "checkBoxSearchForOnlineUpdate").Checked);
+            Assert.Equal("ja", Settings.Default.SearchForFirmwareUpdate);
+            using (var form = Ui.Open())
+            {
+                Assert.Equal("/dev/ttyUSB43", Ui.Find<ComboBox>(form, "CCommPort").Text);
+                Assert.True(Ui.Find<CheckBox>(form, "checkBoxSearchForFirmwareUpdate").Checked);
+                Assert.False(Ui.Find<CheckBox>(form, "checkBoxSearchForOnlineUpdate").Checked);
+            }
+        }
+        finally
+        {
+            Settings.Default.Reset();
         }
     }
 
@@ -66,8 +73,7 @@ public class ProgramTests
         }
         finally
         {
-            Settings.Default.Language = "";
-            Settings.Default.Save();
+            Settings.Default.Reset();
         }
     }
 
