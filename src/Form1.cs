@@ -1060,16 +1060,24 @@ namespace SM_MicroVario_Tool
             return wert;
         }//Bereich
 
+        /// <summary>
+        /// Dateidialog zeigen, der beim zuletzt benutzten Pfad beginnt.
+        /// </summary>
+        private DialogResult Datei_waehlen(FileDialog dialog, string filter, string pfad)
+        {
+            dialog.Filter = filter;
+            if (!String.IsNullOrEmpty(pfad))
+            {
+                dialog.InitialDirectory = Path.GetDirectoryName(pfad);
+                dialog.FileName = Path.GetFileName(pfad);
+            }
+            return dialog.ShowDialog();
+        }//Datei_waehlen
+
         private void btnEinstDateiSpeichern_Click(object sender, EventArgs e)
         {
             SaveFileDialog dialog = new SaveFileDialog();
-            dialog.Filter = AppResources.F_Setup_Datei;
-            if (!String.IsNullOrEmpty(Name_Setup_Datei))
-            {
-                dialog.InitialDirectory = Path.GetDirectoryName(Name_Setup_Datei);
-                dialog.FileName = Path.GetFileName(Name_Setup_Datei);
-            }
-            if (dialog.ShowDialog() != DialogResult.OK) return;
+            if (Datei_waehlen(dialog, AppResources.F_Setup_Datei, Name_Setup_Datei) != DialogResult.OK) return;
             readFields();
             if (myEinstellungen.writefile(myEinstellungen, dialog.FileName))
             {
@@ -1085,13 +1093,7 @@ namespace SM_MicroVario_Tool
         private void btnEinstDateiLaden_Click(object sender, EventArgs e)
         {
             OpenFileDialog dialog = new OpenFileDialog();
-            dialog.Filter = AppResources.F_Setup_Datei;
-            if (!String.IsNullOrEmpty(Name_Setup_Datei))
-            {
-                dialog.InitialDirectory = Path.GetDirectoryName(Name_Setup_Datei);
-                dialog.FileName = Path.GetFileName(Name_Setup_Datei);
-            }
-            if (dialog.ShowDialog() != DialogResult.OK) return;
+            if (Datei_waehlen(dialog, AppResources.F_Setup_Datei, Name_Setup_Datei) != DialogResult.OK) return;
             if (myEinstellungen.readfile(myEinstellungen, dialog.FileName) == null)
             {
                 MemoWrite(Memo1, String.Format(AppResources.M_Datei_Fehler, dialog.FileName));
@@ -1398,13 +1400,7 @@ namespace SM_MicroVario_Tool
         private void BPicSourceClick(object sender, EventArgs e)
         {
             OpenFileDialog dialog = new OpenFileDialog();
-            dialog.Filter = AppResources.F_Firmware_Datei;
-            if (!String.IsNullOrEmpty(Name_Firmware_Datei))
-            {
-                dialog.InitialDirectory = Path.GetDirectoryName(Name_Firmware_Datei);
-                dialog.FileName = Path.GetFileName(Name_Firmware_Datei);
-            }
-            if (dialog.ShowDialog() != DialogResult.OK) return;
+            if (Datei_waehlen(dialog, AppResources.F_Firmware_Datei, Name_Firmware_Datei) != DialogResult.OK) return;
             string name;
             UInt16 version;
             if (Firmware_Kopf_lesen(dialog.FileName, out name, out version))
