@@ -1294,6 +1294,7 @@ namespace SM_MicroVario_Tool {
             this.checkBoxSpeedMax.Name = "checkBoxSpeedMax";
             this.toolTip1.SetToolTip(this.checkBoxSpeedMax, resources.GetString("checkBoxSpeedMax.ToolTip"));
             this.checkBoxSpeedMax.UseVisualStyleBackColor = true;
+            this.checkBoxSpeedMax.CheckedChanged += new System.EventHandler(this.CheckStateChanged);
             // 
             // label21
             // 
@@ -1408,6 +1409,7 @@ namespace SM_MicroVario_Tool {
             this.checkBoxJetiEX9.Name = "checkBoxJetiEX9";
             this.toolTip1.SetToolTip(this.checkBoxJetiEX9, resources.GetString("checkBoxJetiEX9.ToolTip"));
             this.checkBoxJetiEX9.UseVisualStyleBackColor = true;
+            this.checkBoxJetiEX9.CheckStateChanged += new System.EventHandler(this.CheckStateChanged);
             // 
             // checkBoxJetiEX8
             // 
@@ -1415,6 +1417,7 @@ namespace SM_MicroVario_Tool {
             this.checkBoxJetiEX8.Name = "checkBoxJetiEX8";
             this.toolTip1.SetToolTip(this.checkBoxJetiEX8, resources.GetString("checkBoxJetiEX8.ToolTip"));
             this.checkBoxJetiEX8.UseVisualStyleBackColor = true;
+            this.checkBoxJetiEX8.CheckStateChanged += new System.EventHandler(this.CheckStateChanged);
             // 
             // labelJetiEXWerteaktiviert
             // 

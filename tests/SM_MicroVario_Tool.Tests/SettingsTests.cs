@@ -92,6 +92,8 @@ public class SettingsTests
                 Ui.AnswerDialogs(file, DialogResult.OK);
                 Ui.Click(form, "btnEinstDateiSpeichern");
                 Ui.Click(form, "btnEinstDateiLaden");                    // fills the form, change marks from now on
+                Ui.ClickOn(Ui.Find<CheckBox>(form, "checkBoxSpeedMax"));
+                Assert.Equal(System.Drawing.Color.Red, Ui.Find<Button>(form, "btnEinstSichern").BackColor);
                 var telemetrie = Ui.Find<ComboBox>(form, "comboBoxTelemetrie_Auswahl");
                 telemetrie.Text = "Jeti EX";
                 Assert.True(Ui.Find<GroupBox>(form, "groupBoxJetiEXWerte").Visible);
@@ -99,12 +101,14 @@ public class SettingsTests
                 Assert.Equal(System.Drawing.Color.Red, Ui.Find<Button>(form, "btnEinstSichern").BackColor);
                 Ui.ClickOn(Ui.Find<CheckBox>(form, "checkBoxJetiEX3"));
                 Assert.StartsWith("11 ", Ui.Find<Label>(form, "labelJetiEXWerteaktiviert").Text);
+                Ui.ClickOn(Ui.Find<CheckBox>(form, "checkBoxJetiEX8"));
+                Ui.ClickOn(Ui.Find<CheckBox>(form, "checkBoxJetiEX9"));
+                Assert.StartsWith("9 ", Ui.Find<Label>(form, "labelJetiEXWerteaktiviert").Text);
                 telemetrie.Text = "M-Link";
                 Assert.True(Ui.Find<GroupBox>(form, "groupBoxM_Link_Adressen").Visible);
                 Assert.False(Ui.Find<GroupBox>(form, "groupBoxJetiEXWerte").Visible);
                 Ui.Find<ComboBox>(form, "comboBoxMLinkAdresseSpeed").Text = "12";
                 Ui.Find<NumericUpDown>(form, "numericUpDownRxSpannung").Value = 5.2m;
-                Ui.ClickOn(Ui.Find<CheckBox>(form, "checkBoxSpeedMax"));
                 telemetrie.Text = "FrSky";
                 Assert.True(Ui.Find<NumericUpDown>(form, "numericUpDownFrSky_Adresse").Visible);
                 string saved = Snapshot(form);
