@@ -252,7 +252,8 @@ namespace SM_MicroVario_Tool
 
         /// <summary>
         /// This turns a received block into settings. On a checksum mismatch the user is told and
-        /// null comes back. Any exception also yields null, with no message.
+        /// null comes back, the settings left as they were. Any exception also yields null, with no
+        /// message.
         /// </summary>
         public Einstellungen convert(Einstellungen myEinstellungen, byte[] Puffer)
         {
@@ -261,7 +262,7 @@ namespace SM_MicroVario_Tool
                       GCHandle pinnedPacket = GCHandle.Alloc(Puffer, GCHandleType.Pinned);
                       // This copies size bytes from the start of Puffer into the struct. It does
                       // not check Puffer's length.
-                      myEinstellungen.Einstellung = (struct_Einstellungen)Marshal.PtrToStructure(pinnedPacket.AddrOfPinnedObject(), typeof(struct_Einstellungen));
+                      struct_Einstellungen empfangen = (struct_Einstellungen)Marshal.PtrToStructure(pinnedPacket.AddrOfPinnedObject(), typeof(struct_Einstellungen));
                       pinnedPacket.Free();
                       // The CRC covers everything except the stored checksum. With 192 bytes that
                       // is bytes 0 to 189.
@@ -271,11 +272,12 @@ namespace SM_MicroVario_Tool
                       // one method fail the check in another.
                       Crc16Ccitt crc16Ccitt = new Crc16Ccitt(InitialCrcValue.Zeros);
                       int u16_Checksumme = crc16Ccitt.ComputeChecksum(message);
-                      if (myEinstellungen.Einstellung.u16_Checksumme != u16_Checksumme)
+                      if (empfangen.u16_Checksumme != u16_Checksumme)
                       {
                           MessageBox.Show(AppResources.M_falsche_Checksumme);
                           return null;
                       }
+                      myEinstellungen.Einstellung = empfangen;
                       return myEinstellungen;
                 }
             catch (Exception)
@@ -293,7 +295,7 @@ namespace SM_MicroVario_Tool
         {
             try{          
                       // read Datei
-                      FileStream fs = new FileStream(@Pfad, FileMode.Open);
+                      FileStream fs = new FileStream(@Pfad, FileMode.Open, FileAccess.Read);
 
                       int size = Marshal.SizeOf(typeof(struct_Einstellungen));
                       byte[] Puffer = new byte[size];
@@ -337,9 +339,10 @@ namespace SM_MicroVario_Tool
         /// </summary>
         public bool writefile(Einstellungen myEinstellungen,string Pfad)
         {
+                FileStream fs_setup = null;
                 try
                 {               
-                      FileStream fs_setup = new FileStream(@Pfad, FileMode.Create);
+                      fs_setup = new FileStream(@Pfad, FileMode.Create);
                       BinaryWriter writer_setup = new BinaryWriter(fs_setup);          
 
                       int size = Marshal.SizeOf(typeof(struct_Einstellungen));
@@ -367,6 +370,7 @@ namespace SM_MicroVario_Tool
                 }
                 catch (Exception)
                 {
+                    if (fs_setup != null) fs_setup.Close();
                     return false;
                 }
  
