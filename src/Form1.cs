@@ -593,9 +593,8 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxHoTT_Totzone.Checked = true;
                     }
-                    // Alarm bits: 1 is height, 2 is Rx voltage, 4 is maximum speed and 8 is
-                    // minimum speed. The checks below are not in bit order.
-                    if ((myEinstellungen.Einstellung.u16_Telemetrie_Alarme & (UInt16)1) > 0)
+                    // The checks below are not in bit order.
+                    if ((myEinstellungen.Einstellung.u16_Telemetrie_Alarme & (int)Einstellungen.TelemetrieAlarme.TEL_ALARM_HOEHE) > 0)
                     {
                         checkBoxHoehe.Checked = true;
                     }
@@ -603,7 +602,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxHoehe.Checked = false;
                     }
-                    if ((myEinstellungen.Einstellung.u16_Telemetrie_Alarme & (UInt16)8) > 0)
+                    if ((myEinstellungen.Einstellung.u16_Telemetrie_Alarme & (int)Einstellungen.TelemetrieAlarme.TEL_ALARM_SPEED_MIN) > 0)
                     {
                         checkBoxSpeedMin.Checked = true;
                     }
@@ -611,7 +610,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxSpeedMin.Checked = false;
                     }
-                    if ((myEinstellungen.Einstellung.u16_Telemetrie_Alarme & (UInt16)4) > 0)
+                    if ((myEinstellungen.Einstellung.u16_Telemetrie_Alarme & (int)Einstellungen.TelemetrieAlarme.TEL_ALARM_SPEED_MAX) > 0)
                     {
                         checkBoxSpeedMax.Checked = true;
                     }
@@ -619,7 +618,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxSpeedMax.Checked = false;
                     }
-                    if ((myEinstellungen.Einstellung.u16_Telemetrie_Alarme & (UInt16)2) > 0)
+                    if ((myEinstellungen.Einstellung.u16_Telemetrie_Alarme & (int)Einstellungen.TelemetrieAlarme.TEL_ALARM_RX_SPANNUNG) > 0)
                     {
                         checkBoxRxSpannung.Checked = true;
                     }
@@ -1009,10 +1008,10 @@ namespace SM_MicroVario_Tool
             E.u8_Robbe_T_Box = (Byte)(checkBoxRobbe_T_Box.Checked ? 1 : 0);
             E.u8_Totzone_HoTT_aus = (Byte)(checkBoxHoTT_Totzone.Checked ? 0 : 1);
             UInt16 alarme = (UInt16)(E.u16_Telemetrie_Alarme & ~0x0F);
-            if (checkBoxHoehe.Checked) alarme |= 1;
-            if (checkBoxRxSpannung.Checked) alarme |= 2;
-            if (checkBoxSpeedMax.Checked) alarme |= 4;
-            if (checkBoxSpeedMin.Checked) alarme |= 8;
+            if (checkBoxHoehe.Checked) alarme |= (int)Einstellungen.TelemetrieAlarme.TEL_ALARM_HOEHE;
+            if (checkBoxRxSpannung.Checked) alarme |= (int)Einstellungen.TelemetrieAlarme.TEL_ALARM_RX_SPANNUNG;
+            if (checkBoxSpeedMax.Checked) alarme |= (int)Einstellungen.TelemetrieAlarme.TEL_ALARM_SPEED_MAX;
+            if (checkBoxSpeedMin.Checked) alarme |= (int)Einstellungen.TelemetrieAlarme.TEL_ALARM_SPEED_MIN;
             E.u16_Telemetrie_Alarme = alarme;
             E.i16_Hoehe_Alarm = (Int16)Bereich(numericUpDownHoehe, 1);
             E.i16_Speed_Min_Alarm = (Int16)numericUpDownSpeedMin.Value;
