@@ -208,9 +208,9 @@ namespace SM_MicroVario_Tool
             }
             numericUpDownFrSky_Adresse.Value = 22;
             numericUpDownSpektrumNummer.Value = 3;
-            numericUpDownVarioSchwelle_Steigen.Value = (decimal)0.0;
-            numericUpDownVarioSchwelle_Sinken.Value = (decimal)0.0;
-            numericUpDownVario_Faktor.Value = (decimal)1.0;
+            numericUpDownVarioSchwelle_Steigen.Value = 0;
+            numericUpDownVarioSchwelle_Sinken.Value = 0;
+            numericUpDownVario_Faktor.Value = 1;
             comboBoxSprache.Text = AppResources.E_Deutsch;
             comboBoxVarioTon.Text = AppResources.E_auf_ab;
             comboBoxVarioFilter.Text = AppResources.E_mittel;
@@ -233,10 +233,10 @@ namespace SM_MicroVario_Tool
             checkBoxSpeedMin.Checked = false;
             checkBoxSpeedMax.Checked = false;
             checkBoxRxSpannung.Checked = false;
-            numericUpDownHoehe.Value = (decimal)200;
-            numericUpDownSpeedMin.Value = (decimal)30;
-            numericUpDownSpeedMax.Value = (decimal)200;
-            numericUpDownRxSpannung.Value = (decimal)4.5;
+            numericUpDownHoehe.Value = 200;
+            numericUpDownSpeedMin.Value = 30;
+            numericUpDownSpeedMax.Value = 200;
+            numericUpDownRxSpannung.Value = 4.5m;
             comboBoxMLinkAdresseVario.Text = "7";
             comboBoxMLinkAdresseHoehe.Text = "6";
             comboBoxMLinkAdresseHoehe_Max.Text = "--";
@@ -304,35 +304,31 @@ namespace SM_MicroVario_Tool
         /// </summary>
         private UInt16 u16Convert(ComboBox cb, String[,] strings)
         {
-            UInt16 count = 0;
             for (int i = 0; i <= strings.GetUpperBound(1); i++)
             {
                 if (strings[Sprache, i] == cb.Text)
                 {
-                    return (Convert.ToUInt16(count));
+                    return ((UInt16)i);
                 }
-                count++;
             }
-            return ((UInt16)0);
+            return (0);
 
         }//u16Convert
 
         /// <summary>
         /// Same lookup as u16Convert but as a byte. More than 256 columns would overflow the
-        /// counter.
+        /// byte.
         /// </summary>
         private byte u8Convert(ComboBox cb, String[,] strings)
         {
-            byte count = 0;
             for (int i = 0; i <= strings.GetUpperBound(1); i++)
             {
                 if (strings[Sprache, i] == cb.Text)
                 {
-                    return (Convert.ToByte(count));
+                    return ((byte)i);
                 }
-                count++;
             }
-            return ((byte)0);
+            return (0);
         }//u8Convert
 
         private void btnEinstDefault_Click(object sender, EventArgs e)
@@ -380,7 +376,6 @@ namespace SM_MicroVario_Tool
                 }
                 if (variable == "System.Windows.Forms.ComboBox")
                 {
-                    ComboBox cb = (ComboBox)sender;
                     myEinstellungen.Changed = true;
                     btnEinstSichern.BackColor = System.Drawing.Color.Red;
                 }
@@ -542,8 +537,8 @@ namespace SM_MicroVario_Tool
                 {
 
                     // Events are switched off while fields are filled, so programmatic changes do
-                    // not mark the settings as changed or turn the save button red. Any exception
-                    // before line 723 skips the re-enable here; the catch block turns it back on.
+                    // not mark the settings as changed or turn the save button red. An exception
+                    // skips the re-enable at the end; the catch block turns it back on.
                     Events_starten = false;
                     comboBoxSprache.Text = convertSprache(myEinstellungen.Einstellung.u8_Sprache);
                     comboBoxMin_Max_per_Rx.Text = convertMin_Max_per_Rx(myEinstellungen.Einstellung.u16_Rx_Steuerung);
@@ -563,7 +558,7 @@ namespace SM_MicroVario_Tool
                     }
                     else
                     {
-                        numericUpDownFrSky_Adresse.Value = (decimal)myEinstellungen.Einstellung.u16_FrSky_Adresse;
+                        numericUpDownFrSky_Adresse.Value = myEinstellungen.Einstellung.u16_FrSky_Adresse;
                     }
                     comboBoxsanftesNullen.Text = convertsanftesNullen(myEinstellungen.Einstellung.u8_sanftes_Nullen_aus);
                     if (myEinstellungen.Einstellung.u8_fixe_Seriennummer == 1)
@@ -627,7 +622,7 @@ namespace SM_MicroVario_Tool
                         checkBoxRxSpannung.Checked = false;
 
                     }
-                    numericUpDownHoehe.Value = (decimal)myEinstellungen.Einstellung.i16_Hoehe_Alarm;
+                    numericUpDownHoehe.Value = myEinstellungen.Einstellung.i16_Hoehe_Alarm;
                     // A stored 0 is treated as unset, so the minimum speed falls back to 30 and
                     // the maximum speed below falls back to 200.
                     if (myEinstellungen.Einstellung.i16_Speed_Min_Alarm == 0)
@@ -636,7 +631,7 @@ namespace SM_MicroVario_Tool
                     }
                     else
                     {
-                        numericUpDownSpeedMin.Value = (decimal)myEinstellungen.Einstellung.i16_Speed_Min_Alarm;
+                        numericUpDownSpeedMin.Value = myEinstellungen.Einstellung.i16_Speed_Min_Alarm;
                     }
                     if (myEinstellungen.Einstellung.i16_Speed_Max_Alarm == 0)
                     {
@@ -644,7 +639,7 @@ namespace SM_MicroVario_Tool
                     }
                     else
                     {
-                        numericUpDownSpeedMax.Value = (decimal)myEinstellungen.Einstellung.i16_Speed_Max_Alarm;
+                        numericUpDownSpeedMax.Value = myEinstellungen.Einstellung.i16_Speed_Max_Alarm;
                     }
                     // The voltage alarm is stored in hundredths, so a stored 450 shows as 4.50.
                     numericUpDownRxSpannung.Value = (decimal)(myEinstellungen.Einstellung.i16_Rx_Spannung_Alarm * 0.01);
@@ -660,7 +655,7 @@ namespace SM_MicroVario_Tool
                     comboBoxMLinkAdresseAccZ.Text = ConvertMlink(myEinstellungen.Einstellung.u8_M_Link_Adresse_g_Z.ToString());
                     // Each set bit hides a value, so a checkbox is checked when its bit is clear.
                     // Bit 1 is never tested; EX1 to EX12 use bits 2 to 4096.
-                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & (UInt32)2) > 0)
+                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & 2) > 0)
                     {
                         checkBoxJetiEX1.Checked = false;
                     }
@@ -668,7 +663,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxJetiEX1.Checked = true;
                     }
-                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & (UInt32)4) > 0)
+                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & 4) > 0)
                     {
                         checkBoxJetiEX2.Checked = false;
                     }
@@ -676,7 +671,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxJetiEX2.Checked = true;
                     }
-                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & (UInt32)8) > 0)
+                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & 8) > 0)
                     {
                         checkBoxJetiEX3.Checked = false;
                     }
@@ -684,7 +679,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxJetiEX3.Checked = true;
                     }
-                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & (UInt32)16) > 0)
+                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & 16) > 0)
                     {
                         checkBoxJetiEX4.Checked = false;
                     }
@@ -692,7 +687,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxJetiEX4.Checked = true;
                     }
-                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & (UInt32)32) > 0)
+                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & 32) > 0)
                     {
                         checkBoxJetiEX5.Checked = false;
                     }
@@ -700,7 +695,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxJetiEX5.Checked = true;
                     }
-                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & (UInt32)64) > 0)
+                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & 64) > 0)
                     {
                         checkBoxJetiEX6.Checked = false;
                     }
@@ -708,7 +703,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxJetiEX6.Checked = true;
                     }
-                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & (UInt32)128) > 0)
+                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & 128) > 0)
                     {
                         checkBoxJetiEX7.Checked = false;
                     }
@@ -716,7 +711,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxJetiEX7.Checked = true;
                     }
-                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & (UInt32)256) > 0)
+                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & 256) > 0)
                     {
                         checkBoxJetiEX8.Checked = false;
                     }
@@ -724,7 +719,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxJetiEX8.Checked = true;
                     }
-                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & (UInt32)512) > 0)
+                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & 512) > 0)
                     {
                         checkBoxJetiEX9.Checked = false;
                     }
@@ -732,7 +727,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxJetiEX9.Checked = true;
                     }
-                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & (UInt32)1024) > 0)
+                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & 1024) > 0)
                     {
                         checkBoxJetiEX10.Checked = false;
                     }
@@ -740,7 +735,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxJetiEX10.Checked = true;
                     }
-                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & (UInt32)2048) > 0)
+                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & 2048) > 0)
                     {
                         checkBoxJetiEX11.Checked = false;
                     }
@@ -748,7 +743,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxJetiEX11.Checked = true;
                     }
-                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & (UInt32)4096) > 0)
+                    if ((myEinstellungen.Einstellung.u32_Jeti_EX_Ausblenden & 4096) > 0)
                     {
                         checkBoxJetiEX12.Checked = false;
                     }
@@ -783,7 +778,7 @@ namespace SM_MicroVario_Tool
                     {
                         checkBoxSpektrum3.Checked = true;
                     }
-                    numericUpDownSpektrumNummer.Value = (decimal)myEinstellungen.Einstellung.u8_Spektrum_Nummer;
+                    numericUpDownSpektrumNummer.Value = myEinstellungen.Einstellung.u8_Spektrum_Nummer;
 
                     // Events are re-enabled before the three handlers are called by hand, because
                     // each handler returns early while Events_starten is false. The calls refresh
