@@ -363,18 +363,18 @@ namespace SM_MicroVario_Tool
                 // The type is matched by its full name, so controls derived from these types fall
                 // through every check. A TextBox counts only when edited by the user, and a
                 // MaskedTextBox only when its mask is full.
-                string variable = sender.GetType().ToString();
-                if (variable == "System.Windows.Forms.TextBox" && ((TextBox)sender).Modified == true)
+                string typName = sender.GetType().ToString();
+                if (typName == "System.Windows.Forms.TextBox" && ((TextBox)sender).Modified == true)
                 {
                     myEinstellungen.Changed = true;
                     btnEinstSichern.BackColor = System.Drawing.Color.Red;
                 }
-                if (variable == "System.Windows.Forms.MaskedTextBox" && ((MaskedTextBox)sender).MaskFull == true)
+                if (typName == "System.Windows.Forms.MaskedTextBox" && ((MaskedTextBox)sender).MaskFull == true)
                 {
                     myEinstellungen.Changed = true;
                     btnEinstSichern.BackColor = System.Drawing.Color.Red;
                 }
-                if (variable == "System.Windows.Forms.ComboBox")
+                if (typName == "System.Windows.Forms.ComboBox")
                 {
                     myEinstellungen.Changed = true;
                     btnEinstSichern.BackColor = System.Drawing.Color.Red;
@@ -461,7 +461,7 @@ namespace SM_MicroVario_Tool
                 myEinstellungen.Changed = true;
                 btnEinstSichern.BackColor = System.Drawing.Color.Red;
                 //zähle, wieviele Jeti Werte angezikt wurden
-                int myEXacitv = 0;
+                int aktiveWerte = 0;
                 foreach (Control crt in groupBoxJetiEXWerte.Controls)
                 {
                     if (crt is CheckBox)
@@ -469,13 +469,13 @@ namespace SM_MicroVario_Tool
                         CheckBox mycrt = crt as CheckBox;
                         if (mycrt.Checked == true)
                         {
-                            myEXacitv++;
+                            aktiveWerte++;
                         }
                     }
                 }
                 // The label uses the plural text for counts above 1, so 0 also gets the singular
                 // text.
-                labelJetiEXWerteaktiviert.Text = myEXacitv.ToString() + " " + ((myEXacitv > 1) ? AppResources.M_Werte_aktiviert : AppResources.M_Wert_aktiviert);
+                labelJetiEXWerteaktiviert.Text = aktiveWerte.ToString() + " " + ((aktiveWerte > 1) ? AppResources.M_Werte_aktiviert : AppResources.M_Wert_aktiviert);
             }
         }//CheckStateChanged
 
