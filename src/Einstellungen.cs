@@ -271,7 +271,7 @@ namespace SM_MicroVario_Tool
                       // The initial value must match in every method here, or blocks written by
                       // one method fail the check in another.
                       Crc16Ccitt crc16Ccitt = new Crc16Ccitt(InitialCrcValue.Zeros);
-                      int u16_Checksumme = crc16Ccitt.ComputeChecksum(message);
+                      UInt16 u16_Checksumme = crc16Ccitt.ComputeChecksum(message);
                       if (empfangen.u16_Checksumme != u16_Checksumme)
                       {
                           MessageBox.Show(AppResources.M_falsche_Checksumme);
@@ -295,7 +295,7 @@ namespace SM_MicroVario_Tool
         {
             try{          
                       // read Datei
-                      FileStream fs = new FileStream(@Pfad, FileMode.Open, FileAccess.Read);
+                      FileStream fs = new FileStream(Pfad, FileMode.Open, FileAccess.Read);
 
                       int size = Marshal.SizeOf(typeof(struct_Einstellungen));
                       byte[] Puffer = new byte[size];
@@ -321,7 +321,7 @@ namespace SM_MicroVario_Tool
                       Buffer.BlockCopy(Puffer, 0, message, 0, size - 2);  
       
                       Crc16Ccitt crc16Ccitt = new Crc16Ccitt(InitialCrcValue.Zeros);
-                      int u16_Checksumme = crc16Ccitt.ComputeChecksum(message);
+                      UInt16 u16_Checksumme = crc16Ccitt.ComputeChecksum(message);
 
                       if (myEinstellungen.Einstellung.u16_Checksumme != u16_Checksumme) MessageBox.Show(AppResources.M_falsche_Checksumme);
                       fs.Close();      
@@ -342,7 +342,7 @@ namespace SM_MicroVario_Tool
                 FileStream fs_setup = null;
                 try
                 {               
-                      fs_setup = new FileStream(@Pfad, FileMode.Create);
+                      fs_setup = new FileStream(Pfad, FileMode.Create);
                       BinaryWriter writer_setup = new BinaryWriter(fs_setup);          
 
                       int size = Marshal.SizeOf(typeof(struct_Einstellungen));
@@ -360,10 +360,10 @@ namespace SM_MicroVario_Tool
                       // value.
                       writer_setup.Write(message);
                       Crc16Ccitt crc16Ccitt = new Crc16Ccitt(InitialCrcValue.Zeros);
-                      int u16_Checksumme = crc16Ccitt.ComputeChecksum(message);
+                      UInt16 u16_Checksumme = crc16Ccitt.ComputeChecksum(message);
                       // BinaryWriter writes the UInt16 low byte first. This gives the same byte
                       // order as write() and as readfile expects.
-                      writer_setup.Write((UInt16)u16_Checksumme);
+                      writer_setup.Write(u16_Checksumme);
                       writer_setup.Close();
                       fs_setup.Close();
                       return true;
@@ -394,7 +394,7 @@ namespace SM_MicroVario_Tool
                       byte[] message = new byte[size - 2];
                       Buffer.BlockCopy(Puffer, 0, message, 0, size - 2);
                       Crc16Ccitt crc16Ccitt = new Crc16Ccitt(InitialCrcValue.Zeros);
-                      int u16_Checksumme = crc16Ccitt.ComputeChecksum(message);
+                      UInt16 u16_Checksumme = crc16Ccitt.ComputeChecksum(message);
                       // The checksum goes low byte first. A checksum of 0x1234, for example, is
                       // stored as 0x34 at index 190 and 0x12 at index 191.
                       Puffer[size - 2] = (Byte)u16_Checksumme;
