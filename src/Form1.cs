@@ -19,7 +19,7 @@ namespace SM_MicroVario_Tool
         private void btnSave_Click(object sender, EventArgs e)                                  // Wird aufgerufen, für alle Buttons, die nur Einstellungen speichern, nicht neu einlesen! 
         {
             saveConfiguration();                                                                // Änderungen anspeichern!!
-        }//btnConfigSave_Click
+        }//btnSave_Click
 
         private void initConfiguration()
         {
